@@ -182,12 +182,12 @@ public sealed class MainForm : Form
             string warning = "";
             if (_controller.WarningDue())
             {
-                long remaining = _controller.RemainingSeconds();
+                long remaining = _controller.RemainingSeconds() ?? 0;
                 // Minutes and seconds, e.g. 125 seconds shows as "2:05".
                 warning = $"This session ends soon — {remaining / 60}:{remaining % 60:D2} left.";
             }
             // Read separately from the warning value, so the two figures can differ by a tick.
-            long left = _controller.RemainingSeconds();
+            long left = _controller.RemainingSeconds() ?? 0;
             state["connected"] = new JsonObject
             {
                 ["where"] = string.Join(", ", s.Destinations),

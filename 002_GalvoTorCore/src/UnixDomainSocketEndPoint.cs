@@ -1,0 +1,34 @@
+#if NETFRAMEWORK
+using System.Text;
+
+namespace System.Net.Sockets;
+
+/// <summary>
+/// The Unix socket endpoint that .NET Framework lacks: UdsTransport connects with it on net48,
+/// and Mono connects a Unix socket from its SocketAddress (the Unix family, then the path's bytes).
+/// </summary>
+public sealed class UnixDomainSocketEndPoint : EndPoint
+{
+    private readonly string _path;
+
+    public UnixDomainSocketEndPoint(string path) => _path = path;
+
+    public override AddressFamily AddressFamily => AddressFamily.Unix;
+
+    public override SocketAddress Serialize()
+    {
+        var bytes = Encoding.UTF8.GetBytes(_path);
+        // Two bytes of family, the path, then its terminating zero.
+        var address = new SocketAddress(AddressFamily.Unix, 2 + bytes.Length + 1);
+        for (var i = 0; i < bytes.Length; i++) address[2 + i] = bytes[i];
+        return address;
+    }
+
+    public override EndPoint Create(SocketAddress socketAddress)
+    {
+        var bytes = new byte[socketAddress.Size - 2];
+        for (var i = 0; i < bytes.Length; i++) bytes[i] = socketAddress[2 + i];
+        return new UnixDomainSocketEndPoint(Encoding.UTF8.GetString(bytes).TrimEnd('\0'));
+    }
+}
+#endif
