@@ -23,12 +23,5 @@ public sealed class UnixDomainSocketEndPoint : EndPoint
         for (var i = 0; i < bytes.Length; i++) address[2 + i] = bytes[i];
         return address;
     }
-
-    public override EndPoint Create(SocketAddress socketAddress)
-    {
-        var bytes = new byte[socketAddress.Size - 2];
-        for (var i = 0; i < bytes.Length; i++) bytes[i] = socketAddress[2 + i];
-        return new UnixDomainSocketEndPoint(Encoding.UTF8.GetString(bytes).TrimEnd('\0'));
-    }
 }
 #endif

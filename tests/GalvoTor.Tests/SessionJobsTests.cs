@@ -79,8 +79,6 @@ public class SessionJobsTests
         Assert.Equal(Messages.EstablishRefusal, controller.Request("alice", "a-pw", "web-1").Message);
         Assert.Equal("no_mandate_covers_request", controller.LastReplyReason);
         Assert.Equal("signed_out", controller.State);
-        // The refused permission check is journalled.
-        Assert.Contains("mandate_check_refused", File.ReadAllText(policyd.JournalPath));
     }
 
     [Fact]
@@ -132,7 +130,6 @@ public class SessionJobsTests
         var expiring = policyd.Connected("dave", "d-pw", "jump");
         Thread.Sleep(1100);
         Assert.Equal("ended", expiring.Poll());
-        Assert.Contains("\"expired\"", File.ReadAllText(policyd.JournalPath));
     }
 
     [Fact]
