@@ -127,6 +127,7 @@ footer button{width:auto;margin:0;padding:6px 12px;font-size:12px;}
 <div class="label">Session ends</div><div class="value" id="connEnds"></div>
 <div class="label">Time left</div><div class="value" id="connLeft"></div>
 </div>
+<div id="connMessage" class="error"></div>
 <button id="recordButton">Session record</button>
 <button id="revokeButton" class="danger">Revoke session</button>
 </section>
@@ -215,8 +216,8 @@ window.melradorRender=function(s){
     var b=document.getElementById(id);
     if(s.integrity){ b.textContent=s.integrity; b.classList.add('show'); }
     else { b.classList.remove('show'); } }); }
-  if(s.signinMessage!==undefined){ var el=document.getElementById('signinMessage');
-    el.textContent=s.signinMessage; el.className=s.signinMessageKind||'error'; }
+  if(s.signinMessage!==undefined){ ['signinMessage','connMessage'].forEach(function(id){ var el=document.getElementById(id);
+    el.textContent=s.signinMessage; el.className=s.signinMessageKind||'error'; }); }
   if(s.review){ document.getElementById('reviewWho').textContent=s.review.who;
     document.getElementById('reviewWhat').textContent=s.review.what;
     document.getElementById('reviewWhere').textContent=s.review.where;
