@@ -319,6 +319,12 @@ public sealed class SessionController
             catch { serviceSeen = true; }
             if (fact is null && !serviceSeen) Thread.Sleep(50);
         }
+        // A session the client could not see is killed, so a failed approval leaves none live on
+        // the service.
+        if (fact is null)
+        {
+            try { _policyd.Kill(sid); } catch { /* best effort */ }
+        }
         // A transport failure while polling is reported as the service being unavailable, not as a
         // refusal, even though establish itself already succeeded.
         if (serviceSeen)

@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Text.Json.Nodes;
 using GalvoTor.Core;
 using GalvoTor.Policyd;
 
@@ -53,6 +54,19 @@ public sealed class PolicydHarness : IDisposable
         Service.Dispose();
         Directory.Delete(_dir, true);
     }
+}
+
+/// <summary>The stand-in's socket, with every session list failing.</summary>
+internal sealed class ListFailingTransport(string socketPath) : IPolicydTransport
+{
+    private readonly UdsTransport _inner = new(socketPath);
+
+    public JsonObject Request(JsonObject request, double timeoutSeconds = 15.0) =>
+        request["type"]?.GetValue<string>() == "list"
+            ? throw new IOException("list failed")
+            : _inner.Request(request, timeoutSeconds);
+
+    public bool EndpointPresent() => _inner.EndpointPresent();
 }
 
 public class SessionJobsTests
@@ -115,6 +129,17 @@ public class SessionJobsTests
     {
         using var policyd = new PolicydHarness();
         Assert.Equal((false, "There is no request to approve."), policyd.Controller().Approve());
+    }
+
+    [Fact]
+    public void ApproveThatCannotSeeItsSessionKillsIt()
+    {
+        using var policyd = new PolicydHarness();
+        var controller = new SessionController(new PolicydClient(new ListFailingTransport(policyd.SocketPath)));
+        Assert.Equal((true, (string?)null), controller.Request("alice", "a-pw", "db-1"));
+        Assert.Equal((false, Messages.ServiceUnavailable), controller.Approve());
+        Assert.Equal("signed_out", controller.State);
+        Assert.Empty(policyd.Client().ListSessions());
     }
 
     [Fact]
