@@ -273,7 +273,7 @@ public sealed class MainForm : Form
                     {
                         SetMessage(
                             $"Session revoked — torn down in {revokedSeconds:F2} seconds " +
-                            $"(the bound is 60).", "info");
+                            $"(the bound is {_controller.TeardownBound}).", "info");
                         _controller.Reset();
                         _view = "signin";
                     }

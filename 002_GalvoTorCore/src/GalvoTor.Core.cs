@@ -492,8 +492,7 @@ public sealed class SessionController
         if (State == "ended")
         {
             facts.Add(("Ended", EndReason ?? "ended"));
-            // The displayed bound is fixed text and does not follow a changed TeardownBound.
-            if (TeardownSeconds is { } t) facts.Add(("Teardown took", $"{t:F2} s (bound: 60 s)"));
+            if (TeardownSeconds is { } t) facts.Add(("Teardown took", $"{t:F2} s (bound: {TeardownBound} s)"));
         }
         return facts;
     }
