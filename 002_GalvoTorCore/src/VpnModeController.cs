@@ -212,7 +212,9 @@ public sealed class VpnModeController
         State = "connecting";
         // The helper receives the hash of the exact text that was verified, tying the started
         // tunnel to that configuration.
-        var applied = _helper.Apply(cfg, VpnProvenance.ConfigSha256(cfg));
+        HelperReply applied;
+        try { applied = _helper.Apply(cfg, VpnProvenance.ConfigSha256(cfg)); }
+        catch (Exception ex) { applied = new HelperReply(false, ex.Message); }
         if (!applied.Ok)
         {
             KillSwitchDisarmQuietly();
