@@ -136,6 +136,10 @@ public static class VpnProvenance
                 problems.Add("management must bind a unix socket only");
             }
         }
+        if (openBlock is not null)
+        {
+            problems.Add("unclosed block: " + openBlock);
+        }
         if (!sawCiphers)
         {
             problems.Add("missing data-ciphers");
