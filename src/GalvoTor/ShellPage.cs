@@ -158,25 +158,20 @@ footer button{width:auto;margin:0;padding:6px 12px;font-size:12px;}
 <div class="small">v0.1.7</div>
 <button id="aboutButton">About</button></footer>
 <script>
-// PelraNor standard splash (splash-standard-20261116), animated
-// eclipse per SPEC §2A amendment (owner-approved 2026-11-16): the mark
-// stack above ports the demo CSS keyframes of record
-// (splash-animation-adoption-20261116/ANIM-REFERENCE.md §A) directly -
-// corona / sun / moon / flare layers beneath the official mark PNG,
-// which crossfades in 57-74% so the hold frame is the exact official
+// PelraNor standard splash, an animated eclipse: the mark stack above
+// layers corona / sun / moon / flare beneath the official mark PNG,
+// which crossfades in at 57-74% so the hold frame is the exact official
 // mark; reduced motion rests on that hold frame. Audio hook at the
-// opening beat. STING WIRED (owner pick 2026-11-16): Candidate A, Two-Tone
-// Mark (AUDIO-SPEC.md: foundation at 0.00s = this beat, A3 bell at 0.90s as
-// the ring closes, D4 bell at 1.55s on the tagline; -16 LUFS). Ship file
-// splash-a-two-tone-mark.ogg (OGG Vorbis q5, 23,756 B; WebView2/Chromium
-// plays Vorbis natively), embedded as a data URI by the host like the mark.
-// Candidates B and C are NOT used. Reduced motion skips the sound.
+// opening beat: the Two-Tone Mark sting (foundation at 0.00s = this beat,
+// A3 bell at 0.90s as the ring closes, D4 bell at 1.55s on the tagline),
+// an OGG Vorbis file that Chromium plays natively, embedded as a data URI
+// by the host like the mark. Reduced motion skips the sound.
 var splashAudioSrc='splash-a-two-tone-mark.ogg';
 var splashReduced=window.matchMedia&&window.matchMedia('(prefers-reduced-motion: reduce)').matches;
-// F5 (Dana v0.1.7): the play() outcome is recorded, never
-// swallowed - the host's drive mode reads it back via
-// window.driveSplashAudioOutcome() into the launch evidence, so
-// the splash claim rests on a played outcome, not asset presence.
+// The play() outcome is recorded, never swallowed - the host's
+// drive mode reads it back via window.driveSplashAudioOutcome()
+// into the launch evidence, so the splash claim rests on a played
+// outcome, not asset presence.
 window.__splashAudioOutcome='not-attempted';
 function splashAudioHook(){ if(splashAudioSrc&&!splashReduced){ try{ var p=new Audio(splashAudioSrc).play(); if(p&&p.then){ p.then(function(){ window.__splashAudioOutcome='played'; }, function(err){ window.__splashAudioOutcome='rejected:'+((err&&err.name)||'unknown'); }); } else { window.__splashAudioOutcome='played'; } }catch(e){ window.__splashAudioOutcome='error'; } } else { window.__splashAudioOutcome=splashReduced?'skipped-reduced-motion':'no-source'; } }
 window.driveSplashAudioOutcome=function(){ return window.__splashAudioOutcome||'pending'; };
@@ -188,10 +183,10 @@ document.getElementById('requestButton').onclick=function(){
     password:document.getElementById('passwordEntry').value,
     destination:document.getElementById('destEntry').value.trim()});
   document.getElementById('passwordEntry').value=''; };
-// F3 (Dana v0.1.7): the password visibility control is the
-// product's own. The host's built-in reveal is suppressed in CSS
-// above; this branded toggle is always available, flips the field
-// type, and never focuses the field - value and caret untouched.
+// The password visibility control is the product's own. The host's
+// built-in reveal is suppressed in CSS above; this branded toggle is
+// always available, flips the field type, and never focuses the
+// field - value and caret untouched.
 document.getElementById('passwordToggle').onclick=function(){
   var e=document.getElementById('passwordEntry');
   e.type=(e.type==='password')?'text':'password';
