@@ -305,19 +305,19 @@ public sealed class SessionController
         }
         var sid = resp["session_id"]!.GetValue<string>();
         SessionFact? fact = null;
-        var serviceSeen = false;
+        var serviceFailed = false;
         // Polls the session list up to 50 times with a 50 ms pause, so it waits roughly 2.5
         // seconds at most for the new session to appear. The loop stops early once the session is
         // found or the service throws.
-        for (var attempt = 0; attempt < 50 && fact is null && !serviceSeen; attempt++)
+        for (var attempt = 0; attempt < 50 && fact is null && !serviceFailed; attempt++)
         {
             try
             {
                 foreach (var f in _policyd.ListSessions())
                     if (f.SessionId == sid) { fact = f; break; }
             }
-            catch { serviceSeen = true; }
-            if (fact is null && !serviceSeen) Thread.Sleep(50);
+            catch { serviceFailed = true; }
+            if (fact is null && !serviceFailed) Thread.Sleep(50);
         }
         // A session the client could not see is killed, so a failed approval leaves none live on
         // the service.
@@ -327,7 +327,7 @@ public sealed class SessionController
         }
         // A transport failure while polling is reported as the service being unavailable, not as a
         // refusal, even though establish itself already succeeded.
-        if (serviceSeen)
+        if (serviceFailed)
         {
             State = "signed_out";
             return (false, Messages.ServiceUnavailable);

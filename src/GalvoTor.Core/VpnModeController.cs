@@ -158,19 +158,19 @@ public sealed class VpnModeController
         {
             // A literal address is normalised through IPAddress so that the kill switch gets the
             // canonical form.
-            if (IPAddress.TryParse(ce.Item1, out _))
-                controlHosts.Add((IPAddress.Parse(ce.Item1).ToString(), ce.Item2));
+            if (IPAddress.TryParse(ce.Host, out var address))
+                controlHosts.Add((address.ToString(), ce.Port));
             else
             {
                 try
                 {
                     // Only IPv4 results are kept, and only the first of them; a name with no IPv4
                     // address adds no control endpoint.
-                    var resolved = Dns.GetHostAddresses(ce.Item1)
+                    var resolved = Dns.GetHostAddresses(ce.Host)
                         .Where(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
                         .ToList();
                     if (resolved.Count > 0)
-                        controlHosts.Add((resolved[0].ToString(), ce.Item2));
+                        controlHosts.Add((resolved[0].ToString(), ce.Port));
                 }
                 catch { /* the grant names no resolvable control endpoint */ }
             }

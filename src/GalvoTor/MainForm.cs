@@ -380,9 +380,7 @@ public sealed class MainForm : Form
     // GALVOTOR_DRIVE=<json steps file> drives the window: type, click,
     // wait for state, capture PNG evidence.
 
-    private static void DriveTrace(string line, ref TraceContext context) => TraceLine(context.tracePath, DateTime.UtcNow.ToString("o") + " " + line);
-
-    private struct TraceContext { public string tracePath; }
+    private static void DriveTrace(string line, string tracePath) => TraceLine(tracePath, DateTime.UtcNow.ToString("o") + " " + line);
 
     private async Task RunDriveAsync(string stepsPath, string evidenceDir)
     {
@@ -404,8 +402,8 @@ public sealed class MainForm : Form
         }
 
         await Task.Delay(1500); // let the first render settle
-        var log = new TraceContext { tracePath = Path.Combine(evidenceDir, "drive-steps.txt") };
-        DriveTrace($"drive start steps={steps.Count}", ref log);
+        string log = Path.Combine(evidenceDir, "drive-steps.txt");
+        DriveTrace($"drive start steps={steps.Count}", log);
         int i = 0, iterations = 0;
         int pollsAtWait = 0;
         while (i < steps.Count)
@@ -416,7 +414,7 @@ public sealed class MainForm : Form
             if (++iterations > 4000) break; // hard runaway stop
             JsonObject step = steps[i++].AsObject();
             string action = step["action"]?.GetValue<string>() ?? "";
-            if (action != "wait_state") DriveTrace($"step {i - 1} {action}", ref log);
+            if (action != "wait_state") DriveTrace($"step {i - 1} {action}", log);
             // Default pause between steps; individual steps may change it.
             int wait = 500;
             switch (action)
@@ -475,10 +473,10 @@ public sealed class MainForm : Form
                         // Logs every 40th failed poll, about every 10 seconds, instead of every
                         // poll; the count is never reset between waits.
                         if (++pollsAtWait % 40 == 0)
-                            DriveTrace($"wait_state {wantedState} still view={got} polls={pollsAtWait}", ref log);
+                            DriveTrace($"wait_state {wantedState} still view={got} polls={pollsAtWait}", log);
                     }
                     else
-                        DriveTrace($"wait_state {wantedState} reached view={got}", ref log);
+                        DriveTrace($"wait_state {wantedState} reached view={got}", log);
                     break;
                 }
                 case "wait_warning":
@@ -535,14 +533,14 @@ public sealed class MainForm : Form
                     await Js("window.driveClick('closeCancelButton');");
                     break;
                 case "quit":
-                    DriveTrace("drive quit", ref log);
+                    DriveTrace("drive quit", log);
                     // Ends the drive at once, without the loop-ended trace.
                     Close();
                     return;
             }
             await Task.Delay(wait);
         }
-        DriveTrace($"drive loop ended i={i}", ref log);
+        DriveTrace($"drive loop ended i={i}", log);
         Close();
     }
 
