@@ -433,7 +433,7 @@ public sealed class VpnModeController
         {
             facts.Add(("Ended", EndReason ?? "ended"));
             if (TeardownSeconds is { } td)
-                facts.Add(("Teardown took", $"{td:F3} s (bound: 60 s)"));
+                facts.Add(("Teardown took", $"{td:F3} s (bound: {TeardownBoundSeconds} s)"));
         }
         return facts;
     }

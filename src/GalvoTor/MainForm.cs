@@ -21,7 +21,7 @@ public sealed class MainForm : Form
         Text = "CymeVik";
         ClientSize = new Size(470, 680);
         MinimumSize = new Size(420, 560);
-        BackColor = System.Drawing.ColorTranslator.FromHtml("#0d1b2a");
+        BackColor = ColorTranslator.FromHtml(Brand.Bg);
         try
         {
             string ico = Path.Combine(AppContext.BaseDirectory, "assets", "melrador.ico");
@@ -70,13 +70,11 @@ public sealed class MainForm : Form
             _web.Visible = false;
             Controls.Add(new Label
             {
-                Text = "Melrador couldn't start on this device. Nothing was changed. "
-                     + "Please restart the app; if it happens again, the device may "
-                     + "need its WebView2 runtime repaired.",
+                Text = Messages.StartupFailure,
                 Dock = DockStyle.Fill,
-                ForeColor = System.Drawing.ColorTranslator.FromHtml("#fefefe"),
-                BackColor = System.Drawing.ColorTranslator.FromHtml("#0d1b2a"),
-                TextAlign = System.Drawing.ContentAlignment.MiddleCenter,
+                ForeColor = ColorTranslator.FromHtml(Brand.Text),
+                BackColor = ColorTranslator.FromHtml(Brand.Bg),
+                TextAlign = ContentAlignment.MiddleCenter,
                 Padding = new Padding(24),
             });
         }
@@ -281,10 +279,7 @@ public sealed class MainForm : Form
                     {
                         // The service did not confirm the end: say so plainly
                         // and keep the connected view.
-                        SetMessage(
-                            "The Melrador service on this device isn't answering. "
-                            + "Nothing was changed. Make sure the service is running, "
-                            + "then try again.", "error");
+                        SetMessage(Messages.ServiceUnavailable, "error");
                     }
                     else
                     {
@@ -309,7 +304,7 @@ public sealed class MainForm : Form
                     Push();
                     break;
                 case "close_end":
-                    await Task.Run(() => _controller.HandleCloseChoice("end_and_close"));
+                    await Task.Run(() => _controller.HandleCloseChoice(Messages.CloseEndAndClose));
                     // Set before Close() so OnFormClosing lets this close through.
                     _closeApproved = true;
                     Close();
@@ -317,7 +312,7 @@ public sealed class MainForm : Form
                 case "close_cancel":
                     // Runs on the UI thread, unlike the end-and-close choice, which goes through
                     // Task.Run.
-                    _controller.HandleCloseChoice("cancel");
+                    _controller.HandleCloseChoice(Messages.CloseCancel);
                     _view = _controller.State == "connected" ? "connected" : "signin";
                     Push();
                     break;
@@ -349,8 +344,7 @@ public sealed class MainForm : Form
         catch
         {
             // Keep the window useful.
-            try { SetMessage("Something went wrong inside Melrador. Nothing was "
-                             + "changed by this. Please restart the app.", "error"); Push(); }
+            try { SetMessage(Messages.UnexpectedFault, "error"); Push(); }
             catch { }
         }
     }

@@ -15,7 +15,7 @@ static class Program {
 			// of failures yields one notice.
 			if (_faultShown) return;
 			_faultShown = true;
-			MessageBox.Show("Something went wrong inside Melrador. Nothing was changed by this. Please restart the app.",
+			MessageBox.Show(Messages.UnexpectedFault,
 				"CymeVik", MessageBoxButtons.OK, MessageBoxIcon.Information);
 		} catch {}
 	}
