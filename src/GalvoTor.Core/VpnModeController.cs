@@ -1,6 +1,5 @@
 using System.Net;
-using System.Text.Json;
-using System.Text.Json.Nodes;
+using System.Net.Sockets;
 
 namespace GalvoTor.Core;
 
@@ -167,7 +166,7 @@ public sealed class VpnModeController
                     // Only IPv4 results are kept, and only the first of them; a name with no IPv4
                     // address adds no control endpoint.
                     var resolved = Dns.GetHostAddresses(ce.Host)
-                        .Where(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
+                        .Where(a => a.AddressFamily == AddressFamily.InterNetwork)
                         .ToList();
                     if (resolved.Count > 0)
                         controlHosts.Add((resolved[0].ToString(), ce.Port));
@@ -421,7 +420,7 @@ public sealed class VpnModeController
         if (SessionEnd() is { } endUnix)
         {
             var local = DateTimeOffset.FromUnixTimeSeconds(endUnix).LocalDateTime;
-            facts.Add(("Session ends", $"{local:HH:mm} " + $"({local:yyyy-MM-dd})"));
+            facts.Add(("Session ends", $"{local:HH:mm} ({local:yyyy-MM-dd})"));
         }
         if (EstablishedAt is { } e)
         {

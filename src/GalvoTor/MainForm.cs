@@ -1,6 +1,7 @@
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using GalvoTor.Core;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace GalvoTor;
@@ -390,7 +391,7 @@ public sealed class MainForm : Form
         catch (Exception ex)
         {
             await File.WriteAllTextAsync(Path.Combine(evidenceDir, "drive-error.json"),
-                System.Text.Json.JsonSerializer.Serialize(new { error = ex.Message }));
+                JsonSerializer.Serialize(new { error = ex.Message }));
             Close();
             return;
         }
@@ -415,18 +416,18 @@ public sealed class MainForm : Form
             {
                 case "set_name":
                     await Js("window.driveSet('nameEntry', "
-                             + System.Text.Json.JsonSerializer.Serialize(
+                             + JsonSerializer.Serialize(
                                  step["value"]?.GetValue<string>() ?? "") + ");");
                     break;
                 case "set_password_file":
                     string pw = (await File.ReadAllTextAsync(
                         step["path"]!.GetValue<string>())).Trim();
                     await Js("window.driveSet('passwordEntry', "
-                             + System.Text.Json.JsonSerializer.Serialize(pw) + ");");
+                             + JsonSerializer.Serialize(pw) + ");");
                     break;
                 case "set_destination":
                     await Js("window.driveSet('destEntry', "
-                             + System.Text.Json.JsonSerializer.Serialize(
+                             + JsonSerializer.Serialize(
                                  step["value"]?.GetValue<string>() ?? "") + ");");
                     break;
                 case "click_request":
@@ -446,19 +447,12 @@ public sealed class MainForm : Form
                     break;
                 case "wait_state":
                 {
-                    // js_state for each NATIVE host state, NOT the view:
-                    // "signed_out" renders as view "signin", so waiting for
-                    // view == state would exit the instant after the click.
+                    // The step names a host state, not a view: "signed_out" renders as view
+                    // "signin".
                     string wantedState = step["state"]?.GetValue<string>() ?? "";
                     // Only "signed_out" maps to a different view name; any other state is compared
                     // as written.
-                    string want = wantedState switch
-                    {
-                        "signed_out" => "signin",
-                        "review" => "review",
-                        "connected" => "connected",
-                        var v => v,
-                    };
+                    string want = wantedState == "signed_out" ? "signin" : wantedState;
                     string got = await JsString("window.driveGetView();");
                     if (got != want)
                     {
